@@ -40,14 +40,14 @@ namespace SelbeDex
                 System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
                 var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 byte[] body = Encoding.UTF8.GetBytes(ser.Serialize(payload));
-                var req = (HttpWebRequest)WebRequest.Create(Endpoint);
+                var req = (HttpWebRequest)WebRequest.Create(Config.Endpoint);
                 req.Method = "POST";
                 req.ContentType = "application/json";
                 req.UserAgent = "SelbeDex/" + AppVersion;
                 // A non-empty key goes in the custom header. Otherwise the request carries the
                 // Origin header.
-                if (ApiKey.Length > 0)
-                    req.Headers["X-VALBEZA-Support-Key"] = ApiKey;
+                if (Config.AppKey.Length > 0)
+                    req.Headers["X-VALBEZA-Support-Key"] = Config.AppKey;
                 else
                     req.Headers["Origin"] = AllowedOrigin;
                 req.Timeout = 30000;

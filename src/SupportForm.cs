@@ -286,10 +286,8 @@ namespace SelbeDex
             helpPanel.Visible = (tab == 0);
             adminPanel.Visible = (tab == 1);
             tabHelp.Visible = true;
-            tabAdmin.Visible = false;
+            tabAdmin.Visible = true;
             name.Enabled = true;
-            helpPanel.Visible = true;
-            adminPanel.Visible = false;
             if (tab == 0) { StylePrimary(tabHelp); StyleSecondary(tabAdmin); }
             else { StyleSecondary(tabHelp); StylePrimary(tabAdmin); }
             tabHelp.Font = tabAdmin.Font = Branding.Ui(9.5F, FontStyle.Bold);
