@@ -54,7 +54,8 @@ namespace SelbeDex
             try
             {
                 using (var s = Res("valbeza64.png"))
-                using (var bmp = new Bitmap(new Bitmap(s), size))
+                using (var png = new Bitmap(s))
+                using (var bmp = new Bitmap(png, size))
                 return Icon.FromHandle(bmp.GetHicon());
             }
             catch { return SystemIcons.Information; }

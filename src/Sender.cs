@@ -148,15 +148,20 @@ namespace SelbeDex
                 // trim. Every Post in the pass runs while the lock is held.
                 lock (gate)
                 {
-                    // A file that cannot be read or parsed throws out of the loop. The pass ends
-                    // there and that file stays in the queue.
+                    // A file that cannot be read, parsed or sent is logged and skipped: it stays in the
+                    // queue and the pass goes on with the next file.
                     try
                     {
                         var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                         foreach (var f in Directory.GetFiles(QueueDir, "*.json").OrderBy(x => x))
                         {
-                            var payload = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(f, Encoding.UTF8));
-                            var r = Post(payload);
+                            SendResult r;
+                            try
+                            {
+                                var payload = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(f, Encoding.UTF8));
+                                r = Post(payload);
+                            }
+                            catch (Exception e) { Log("queued " + Path.GetFileName(f) + " skipped: " + e.GetType().Name + " " + e.Message); continue; }
                             // A retryable failure ends the pass and keeps this file and all later
                             // ones. A non-retryable rejection falls through and deletes the file,
                             // so it is not sent again.
