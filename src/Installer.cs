@@ -13,8 +13,6 @@ namespace SelbeDex
     internal static class Installer
     {
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-        const string AppVersion = "1.0.2";
-        const string AnsweringService = "(555) 010-0142";
         static string Local { get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } }
         static string InstallDir { get { return Path.Combine(Local, "Programs", "VALBEZA Support"); } }
         static string InstallExe { get { return Path.Combine(InstallDir, "SelbeDex.exe"); } }
@@ -67,7 +65,7 @@ namespace SelbeDex
                     run.SetValue("SelbeDex", "\"" + InstallExe + "\" --background");
 
                 using (var app = Registry.CurrentUser.CreateSubKey(@"Software\VALBEZA\SupportApp"))
-                    app.SetValue("Version", AppVersion);
+                    app.SetValue("Version", Config.Version);
 
                 Directory.CreateDirectory(StartMenuDir);
                 Shortcut(Path.Combine(StartMenuDir, "VALBEZA Support.lnk"), "", "Get help from VALBEZA");
@@ -78,7 +76,7 @@ namespace SelbeDex
                 // returned here.
                 Process.Start(new ProcessStartInfo(InstallExe, "--background") { WorkingDirectory = InstallDir, UseShellExecute = false });
 
-                MessageBox.Show("VALBEZA Support is installed.\r\n\r\nLook for the VALBEZA tree icon near the clock (it may be under the ^ arrow), or use the VALBEZA Support shortcut on your desktop.\r\n\r\nUrgent? Call " + AnsweringService + ".",
+                MessageBox.Show("VALBEZA Support is installed.\r\n\r\nLook for the VALBEZA tree icon near the clock (it may be under the ^ arrow), or use the VALBEZA Support shortcut on your desktop.\r\n\r\nUrgent? Call " + Config.Phone + ".",
                     "VALBEZA Support", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Sender.Log("installed to " + InstallDir);
                 return 0;
@@ -87,7 +85,7 @@ namespace SelbeDex
             {
                 // A return value of 1 reaches Environment.Exit in Main as the process exit code.
                 Sender.Log("install failed: " + ex.GetType().Name + " " + ex.Message);
-                MessageBox.Show("VALBEZA Support could not be installed (" + ex.Message + ").\r\n\r\nPlease call " + AnsweringService + ".",
+                MessageBox.Show("VALBEZA Support could not be installed (" + ex.Message + ").\r\n\r\nPlease call " + Config.Phone + ".",
                     "VALBEZA Support", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 1;
             }

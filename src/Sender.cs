@@ -16,9 +16,6 @@ namespace SelbeDex
     /// <summary>POSTs a support request to the VALBEZA ticketing endpoint; queues it locally if the POST fails.</summary>
     internal static class Sender
     {
-        const string AppVersion = "1.0.2";
-        const string Endpoint = "https://support.helpdesk.example/api/request";
-        const string ApiKey = "";
         const string AllowedOrigin = "https://helpdesk.example";
 
         static readonly object gate = new object();
@@ -43,7 +40,7 @@ namespace SelbeDex
                 var req = (HttpWebRequest)WebRequest.Create(Config.Endpoint);
                 req.Method = "POST";
                 req.ContentType = "application/json";
-                req.UserAgent = "SelbeDex/" + AppVersion;
+                req.UserAgent = "SelbeDex/" + Config.Version;
                 // A non-empty key goes in the custom header. Otherwise the request carries the
                 // Origin header.
                 if (Config.AppKey.Length > 0)
@@ -114,7 +111,7 @@ namespace SelbeDex
                 // keep the log small: start over when it exceeds ~200 KB
                 if (System.IO.File.Exists(path) && new System.IO.FileInfo(path).Length > 200000)
                     System.IO.File.Delete(path);
-                System.IO.File.AppendAllText(path, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " v" + AppVersion + " " + line + "\r\n");
+                System.IO.File.AppendAllText(path, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " v" + Config.Version + " " + line + "\r\n");
             }
             catch { }
         }
