@@ -23,8 +23,8 @@ namespace SelbeDex
         {
             get
             {
-                var dir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SelbeDex", "queue");
-                System.IO.Directory.CreateDirectory(dir);
+                var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelbeDex", "queue");
+                Directory.CreateDirectory(dir);
                 return dir;
             }
         }
@@ -34,7 +34,7 @@ namespace SelbeDex
             try
             {
                 // OR-ing adds TLS 1.2 without turning off protocols that are already enabled.
-                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 byte[] body = Encoding.UTF8.GetBytes(ser.Serialize(payload));
                 var req = (HttpWebRequest)WebRequest.Create(Config.Endpoint);
@@ -77,8 +77,8 @@ namespace SelbeDex
                     {
                         using (var r = new StreamReader(resp.GetResponseStream()))
                         {
-                            var body2 = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(r.ReadToEnd());
-                            if (body2.ContainsKey("message")) message = Convert.ToString(body2["message"]);
+                            var errorBody = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(r.ReadToEnd());
+                            if (errorBody.ContainsKey("message")) message = Convert.ToString(errorBody["message"]);
                         }
                     }
                     catch { }
@@ -105,13 +105,13 @@ namespace SelbeDex
         {
             try
             {
-                var dir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SelbeDex");
-                System.IO.Directory.CreateDirectory(dir);
-                var path = System.IO.Path.Combine(dir, "app.log");
+                var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelbeDex");
+                Directory.CreateDirectory(dir);
+                var path = Path.Combine(dir, "app.log");
                 // keep the log small: start over when it exceeds ~200 KB
-                if (System.IO.File.Exists(path) && new System.IO.FileInfo(path).Length > 200000)
-                    System.IO.File.Delete(path);
-                System.IO.File.AppendAllText(path, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " v" + Config.Version + " " + line + "\r\n");
+                if (File.Exists(path) && new FileInfo(path).Length > 200000)
+                    File.Delete(path);
+                File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " v" + Config.Version + " " + line + "\r\n");
             }
             catch { }
         }
