@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace SelbeDex
@@ -90,7 +89,7 @@ namespace SelbeDex
                 if (GetUserNameEx(3, sb, ref len) != 0 && sb.Length > 0) return sb.ToString();
             }
             catch { }
-            String raw = Environment.UserName.Replace('.', ' ').Replace('_', ' ');
+            string raw = Environment.UserName.Replace('.', ' ').Replace('_', ' ');
             return System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(raw.ToLowerInvariant());
         }
 

@@ -15,7 +15,7 @@ namespace SelbeDex
         public TrayContext(EventWaitHandle openEvent, bool openNow)
         {
             // Early UI creation so cross-thread BeginInvoke works when the event fires.
-            { var _ = ui.Handle; }
+            _ = ui.Handle;
 
             var menu = new ContextMenuStrip();
             menu.Items.Add("Get help", null, delegate { ShowForm(0); });
