@@ -97,9 +97,9 @@ namespace SelbeDex
         {
             var head = new Panel { Dock = DockStyle.None, Bounds = new Rectangle(0, 0, 500, 92), BackColor = Branding.Forest };
             var logo = new PictureBox { Image = Branding.Logo(), SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(20, 18, 56, 56), BackColor = Color.Transparent };
-            var t1 = new Label { Text = "VALBEZA Support", ForeColor = Branding.Lime, Font = Branding.Ui(18, FontStyle.Bold), AutoSize = true, Location = new Point(88, 16), BackColor = Color.Transparent };
-            var t2 = new Label { Text = "Tell us what's wrong. Robin is notified right away.", ForeColor = ColorTranslator.FromHtml("#BFD0BB"), Font = Branding.Ui(9.5F), AutoSize = true, Location = new Point(90, 54), BackColor = Color.Transparent };
-            head.Controls.AddRange(new Control[] { logo, t1, t2 });
+            var title = new Label { Text = "VALBEZA Support", ForeColor = Branding.Lime, Font = Branding.Ui(18, FontStyle.Bold), AutoSize = true, Location = new Point(88, 16), BackColor = Color.Transparent };
+            var subtitle = new Label { Text = "Tell us what's wrong. Robin is notified right away.", ForeColor = ColorTranslator.FromHtml("#BFD0BB"), Font = Branding.Ui(9.5F), AutoSize = true, Location = new Point(90, 54), BackColor = Color.Transparent };
+            head.Controls.AddRange(new Control[] { logo, title, subtitle });
             Controls.Add(head);
         }
 
